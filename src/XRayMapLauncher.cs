@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows.Forms;
 
@@ -70,7 +71,10 @@ internal static class XRayMapLauncher
             ProcessStartInfo start = new ProcessStartInfo(Path.Combine(dir, Exe));
             start.WorkingDirectory = dir;
             start.UseShellExecute = false;
-            if (args.Length > 0) start.Arguments = "\"" + string.Join("\" \"", args) + "\"";
+            // Backslashes before a quote or the closing quote are doubled and quotes escaped, so
+            // each argument arrives as given.
+            if (args.Length > 0) start.Arguments = "\"" + string.Join("\" \"", Array.ConvertAll(args,
+                arg => Regex.Replace(Regex.Replace(arg, @"(\\*)""", @"$1$1\"""), @"(\\+)$", "$1$1"))) + "\"";
             Process.Start(start);
 
             foreach (string old in Directory.GetDirectories(root, "app-*"))
@@ -79,6 +83,10 @@ internal static class XRayMapLauncher
                 if (string.Equals(old, dir, StringComparison.OrdinalIgnoreCase)) continue;
                 try
                 {
+                    // A staging folder stays while the launcher whose process ID it names still runs.
+                    int staging = old.LastIndexOf(".tmp", StringComparison.Ordinal);
+                    if (staging >= 0 && Array.Exists(Process.GetProcesses(),
+                        process => process.Id.ToString() == old.Substring(staging + 4))) continue;
                     string oldProgram = Path.Combine(old, Exe);
                     if (File.Exists(oldProgram))
                     {
